@@ -1,0 +1,168 @@
+/*
+ * Parses one line of a server's directory listing into a name, date, permission number, size and
+ * directory flag. CheckIfWindows picks the format by counting space-separated fields, then
+ * ParseUnix or ParseWindows reads each field by its position. A value that fails to parse falls
+ * back on its own: -1 for size and permissions, MinValue for the date. A line with too few fields
+ * yields a Name of "\n", which callers can test for.
+ */
+namespace UploadFTP.Core
+{
+    using System;
+    using System.Globalization;
+
+    public struct FtpFileData
+    {
+        public string Name { get; set; }
+
+        public DateTime Date { get; set; }
+
+        public int Permissions { get; set; }
+
+        public long Size { get; set; }
+
+        public bool IsDirectory { get; set; }
+
+        /// <summary>
+        /// Turns a nine-character rwx string into its octal digits written as a decimal number.
+        /// Each triple maps to hundreds, tens or ones, and each position in a triple weighs 4, 2 or
+        /// 1, so "rwxr-x---" gives 700 + 50 + 0 = 750. Any character but '-' counts as set, and any
+        /// other length gives -1.
+        /// </summary>
+        private static int rmodToInt(string rmodstr)
+        {
+            if (rmodstr.Length != 9)
+            {
+                return -1;
+            }
+            int num = 0;
+            for (int i = 0; i < 9; i++)
+            {
+                if (rmodstr[i] != '-')
+                {
+                    num += ((int)Math.Pow(10.0, (double)(2 - (i / 3)))) * ((int)Math.Pow(2.0, (double)(2 - (i % 3))));
+                }
+            }
+            return num;
+        }
+
+        /// <summary>
+        /// A Unix long listing line has nine fields and a Windows one has four (date, time, size or
+        /// &lt;DIR&gt;, name), so fewer than six fields means Windows.
+        /// </summary>
+        public static bool CheckIfWindows(string input)
+        {
+            return (input.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length<6);
+        }
+
+        public static FtpFileData ParseUnix(string input)
+        {
+            FtpFileData data;
+            data = new FtpFileData();
+
+            // Expected fields: permissions, links, owner, group, size, month, day, time or year,
+            // name.
+            string[] source = input.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            try 
+            {
+                data.IsDirectory = source[0][0] == 'd';
+                try
+                {
+                    data.Permissions = rmodToInt(source[0].Substring(1));
+                }
+                catch (Exception)
+                {
+                    data.Permissions = -1;
+                }
+                try
+                {
+                    data.Size = data.IsDirectory ? -1 : long.Parse(source[4]);
+                }
+                catch (Exception)
+                {
+                    data.Size = -1;
+                }
+                try
+                {
+                    data.Date = DateTime.ParseExact(source[5] + " " + source[6], "MMM dd", CultureInfo.InvariantCulture);
+                    // A four-character eighth field is read as the year. A five-character one is
+                    // read as hh:mm in the current year, so "14:30" gives hour 14, minute 30.
+                    // Anything else gives MinValue.
+                    if (source[7].Length == 4)
+                    {
+                        data.Date = new DateTime(int.Parse(source[7]), data.Date.Month, data.Date.Day);
+                    }
+                    else if (source[7].Length == 5)
+                    {
+                        data.Date = new DateTime(DateTime.Now.Year, data.Date.Month, data.Date.Day, int.Parse(source[7].Substring(0, 2)), int.Parse(source[7].Substring(3, 2)), 0);
+                    }
+                    else
+                    {
+                        data.Date = DateTime.MinValue;
+                    }
+                }
+                catch (Exception exception)
+                {
+                    if (exception != null)
+                    {
+                        data.Date = DateTime.MinValue;
+                    }
+                }
+                // Only the ninth field is taken, so a name containing spaces keeps just its first
+                // word.
+                data.Name = source[8];
+            }
+            catch (Exception exception2)
+            {
+                if (exception2 != null)
+                {
+                    data.Name = "\n";
+                    return data;
+                }
+            }
+            return data;
+        }
+
+        public static FtpFileData ParseWindows(string input)
+        {
+            FtpFileData data;
+            data = new FtpFileData();
+
+            string[] source = input.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            try
+            {
+                try
+                {
+                    data.Date = DateTime.ParseExact(source[0] + " " + source[1], "MM-dd-yy h:mmtt", CultureInfo.InvariantCulture);
+                }
+                catch (Exception exception)
+                {
+                    if (exception != null)
+                    {
+                        data.Date = DateTime.MinValue;
+                    }
+                }
+                // The third field holds either <DIR> or the size in bytes.
+                data.IsDirectory = source[2] == "<DIR>";
+                try
+                {
+                    data.Size = data.IsDirectory ? -1 : long.Parse(source[2]);
+                }
+                catch (Exception)
+                {
+                    data.Size = -1;
+                }
+                data.Name = source[3];
+                data.Permissions = -1;
+            }
+            catch (Exception exception2)
+            {
+                if (exception2 != null)
+                {
+                    data.Name = "\n";
+                    return data;
+                }
+            }
+            return data;
+        }
+    }
+}
