@@ -65,6 +65,7 @@ namespace UploadFTP
 
             AskBeforeSyncCheckBox.IsChecked = currentSession.AskBeforeSync;
             BackupBeforeSyncCheckBox.IsChecked = currentSession.BackupFiles;
+            IgnoreDateCheck.IsChecked = currentSession.IgnoreDateCheck;
 
             if (resetFlag == true) // set session to new
             {
@@ -85,6 +86,7 @@ namespace UploadFTP
             currentSession.Direction = Direction.SelectedIndex;
             currentSession.AskBeforeSync = (bool)AskBeforeSyncCheckBox.IsChecked;
             currentSession.BackupFiles = (bool)BackupBeforeSyncCheckBox.IsChecked;
+            currentSession.IgnoreDateCheck = (bool)IgnoreDateCheck.IsChecked;
            
 
             if (currentSession.Direction == 0)

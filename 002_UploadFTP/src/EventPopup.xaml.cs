@@ -98,6 +98,4 @@ namespace UploadFTP
             this.Hide();           
         }     
     }
-
-    public delegate void FolderSelectedDelegate(string path);
 }

@@ -3,7 +3,7 @@
  */
 using System.Collections.Generic;
 
-namespace UploadFTP
+namespace UploadFTP.Scheduler
 {
     static public class Scheduler
     {

@@ -370,13 +370,12 @@ namespace UploadFTP
         }
 
         /// <summary>
-        /// Worker body. Each run builds a new client from the server's current credentials, so a
-        /// changed password takes effect on the next run or restart.
+        /// Worker body. Each run builds a new client from the server's current data, port and
+        /// security included, so a changed password takes effect on the next run or restart.
         /// </summary>
         void worker_DoWork(object sender, DoWorkEventArgs e)
         {
-            FtpClient client = new FtpClient(server.ServerInfo.FTPAddress, server.ServerInfo.Username, server.ServerInfo.Password);
-            client.SecureAuthentication = server.ServerInfo.SecAuth;
+            FtpClient client = new FtpClient(server.ServerInfo);
             client.TransferCall = new TransferCallBack(refreshData);
 
             //This resumes the download if it was overwritten by us when the transfer got cancelled before finishing.

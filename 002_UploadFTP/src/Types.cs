@@ -21,6 +21,9 @@ namespace UploadFTP {
         Downloading, Uploading, Completed,
         View, Edit, Execute, Synchronizing, Undo
     }
+    public enum FileListType {
+        LOCAL, REMOTE
+    }
     public enum SchedulerTask {
         Download, Upload, Delete
     }

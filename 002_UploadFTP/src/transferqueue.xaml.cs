@@ -721,7 +721,7 @@ namespace UploadFTP
                 break;
               }
 
-            tt.Start();
+            tt.Start(false);
           }
 
           // wyszukuj najwyzszy
