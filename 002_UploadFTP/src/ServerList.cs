@@ -63,11 +63,7 @@ namespace UploadFTP
         /// </summary>
         public static bool IsUnique(string serverName)
         {
-            foreach (Server s in servers)
-                if (s.ServerInfo.ServerName == serverName)
-                    return false;
-
-            return true;
+            return byName(serverName) == null;
         }
     }
 }

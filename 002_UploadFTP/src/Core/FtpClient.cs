@@ -205,7 +205,7 @@ namespace UploadFTP.Core
             {
                 offset = Math.Max(0, Math.Min(offset, file.Length));
                 file.Seek(offset, SeekOrigin.Begin);
-                Transfer(file, (offset > 0 ? "APPE " : "STOR ") + remoteName, 0, offset, file.Length, true);
+                Transfer(file, (offset > 0 ? "APPE " : "STOR ") + remoteName, offset, file.Length, true);
             }
         }
 
@@ -224,15 +224,16 @@ namespace UploadFTP.Core
             {
                 file.SetLength(offset);
                 file.Seek(offset, SeekOrigin.Begin);
-                Transfer(file, "RETR " + remoteName, offset, offset, size, false);
+                Transfer(file, "RETR " + remoteName, offset, size, false);
             }
         }
 
         /// <summary>
-        /// Copies between the file and a data connection opened by command. A stop asked for by
-        /// TransferCall ends the session, since the server then aborts the transfer.
+        /// Copies between the file and a data connection opened by command, from offset on (a
+        /// download asks the server to restart there). A stop asked for by TransferCall ends the
+        /// session, since the server then aborts the transfer.
         /// </summary>
-        private void Transfer(FileStream file, string command, long rest, long offset, long size, bool uploading)
+        private void Transfer(FileStream file, string command, long offset, long size, bool uploading)
         {
             TransferData data = new TransferData()
             {
@@ -242,7 +243,7 @@ namespace UploadFTP.Core
             if (answer == -3)
                 return;
             bool completed = false;
-            using (Stream connection = OpenData(command, rest))
+            using (Stream connection = OpenData(command, uploading ? 0 : offset))
             {
                 Stream from = uploading ? (Stream)file : connection;
                 Stream to = uploading ? connection : (Stream)file;
