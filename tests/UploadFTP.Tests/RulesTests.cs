@@ -36,6 +36,13 @@ namespace UploadFTP.Tests
             Assert.Equal(new DateTime(2019, 3, 5, 14, 30, 0), winFile.Date);
             Assert.True(FtpFileData.ParseWindows("03-05-19  02:30PM       <DIR>          docs").IsDirectory);
 
+            // Names keep their spaces; a day padded with a space and 29 February read with their year.
+            FtpFileData spaced = FtpFileData.ParseUnix("-rw-r--r--  1 ftp ftp  20480 Jul  4  2019 Q4 report  2026.pdf");
+            Assert.Equal("Q4 report  2026.pdf", spaced.Name);
+            Assert.Equal(new DateTime(2019, 7, 4), spaced.Date);
+            Assert.Equal("budget plan.xlsx", FtpFileData.ParseWindows("07-04-19  09:15AM   2048 budget plan.xlsx").Name);
+            Assert.Equal(new DateTime(2024, 2, 29), FtpFileData.ParseUnix("-rw-r--r--  1 ftp ftp  1 Feb 29  2024 leap").Date);
+
             // A listing's "total" line parses to "\n", which the client leaves out.
             Assert.Equal("\n", FtpFileData.ParseWindows("total 8").Name);
         }

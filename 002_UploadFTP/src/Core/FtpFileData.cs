@@ -1,7 +1,8 @@
 /*
  * Parses one line of a server's directory listing into a name, date, permission number, size and
  * directory flag. CheckIfWindows picks the format by counting space-separated fields, then
- * ParseUnix or ParseWindows reads each field by its position. A value that fails to parse falls
+ * ParseUnix or ParseWindows reads each field by its position, and the name is the rest of the
+ * line. A value that fails to parse falls
  * back on its own: -1 for size and permissions, MinValue for the date. A line with too few fields
  * yields a Name of "\n", which callers can test for.
  */
@@ -46,6 +47,30 @@ namespace UploadFTP.Core
         }
 
         /// <summary>
+        /// Gives the line from its field-th space-separated field (counted from 0) to its end,
+        /// spaces included. A line with fewer fields throws IndexOutOfRangeException.
+        /// </summary>
+        private static string fieldToEnd(string input, int field)
+        {
+            int i = 0;
+            for (int f = 0; ; f++)
+            {
+                while (input[i] == ' ')
+                {
+                    i++;
+                }
+                if (f == field)
+                {
+                    return input.Substring(i);
+                }
+                while (input[i] != ' ')
+                {
+                    i++;
+                }
+            }
+        }
+
+        /// <summary>
         /// A Unix long listing line has nine fields and a Windows one has four (date, time, size or
         /// &lt;DIR&gt;, name), so fewer than six fields means Windows.
         /// </summary>
@@ -83,19 +108,16 @@ namespace UploadFTP.Core
                 }
                 try
                 {
-                    data.Date = DateTime.ParseExact(source[5] + " " + source[6], "MMM dd", CultureInfo.InvariantCulture);
                     // A four-character eighth field is read as the year. A five-character one is
                     // read as hh:mm in the current year, so "14:30" gives hour 14, minute 30.
+                    // Month and day (one or two digits) are read together with that year.
                     // Anything else gives MinValue.
-                    if (source[7].Length == 4)
-                    {
-                        data.Date = new DateTime(int.Parse(source[7]), data.Date.Month, data.Date.Day);
-                    }
-                    else if (source[7].Length == 5)
+                    data.Date = DateTime.ParseExact(source[5] + " " + source[6] + " " + (source[7].Length == 4 ? source[7] : DateTime.Now.Year.ToString()), "MMM d yyyy", CultureInfo.InvariantCulture);
+                    if (source[7].Length == 5)
                     {
                         data.Date = new DateTime(DateTime.Now.Year, data.Date.Month, data.Date.Day, int.Parse(source[7].Substring(0, 2)), int.Parse(source[7].Substring(3, 2)), 0);
                     }
-                    else
+                    else if (source[7].Length != 4)
                     {
                         data.Date = DateTime.MinValue;
                     }
@@ -107,9 +129,8 @@ namespace UploadFTP.Core
                         data.Date = DateTime.MinValue;
                     }
                 }
-                // Only the ninth field is taken, so a name containing spaces keeps just its first
-                // word.
-                data.Name = source[8];
+                // The name is the rest of the line from the ninth field on, spaces included.
+                data.Name = fieldToEnd(input, 8);
             }
             catch (Exception exception2)
             {
@@ -151,7 +172,7 @@ namespace UploadFTP.Core
                 {
                     data.Size = -1;
                 }
-                data.Name = source[3];
+                data.Name = fieldToEnd(input, 3);
                 data.Permissions = -1;
             }
             catch (Exception exception2)
