@@ -27,7 +27,7 @@ namespace UploadFTP
             set 
             { 
                 directory = value;
-                if (directory.Contains('/')) { splitter = '/';}
+                splitter = directory.Contains('/') ? '/' : '\\';
                 ParseDirectory();
             }
         }

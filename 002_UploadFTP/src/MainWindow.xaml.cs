@@ -124,6 +124,7 @@ namespace UploadFTP
                 {
                     foreach (DriveInfo drive in DriveInfo.GetDrives())
                         files.Add(NewFile(drive.Name, drive.Name, true, -1, DateTime.MinValue));
+                    files.ForEach(drive => drive.IsDrive = true);
                 }
                 else
                 {
@@ -677,7 +678,14 @@ namespace UploadFTP
                     attributes |= FileAttributes.Hidden;
                 if (wnd.Properties.ReadOnly)
                     attributes |= FileAttributes.ReadOnly;
-                info.Attributes = attributes;
+                try
+                {
+                    info.Attributes = attributes;
+                }
+                catch (Exception ex)
+                {
+                    StatusText.Text = ex.Message;
+                }
                 RefreshLocalList();
             }
         }

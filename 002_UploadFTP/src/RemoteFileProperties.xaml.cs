@@ -193,7 +193,7 @@ namespace UploadFTP
 
             this.Properties = (FileProperties)attributes;
             this.RefreshData();
-            this.OKButton.IsEnabled = true; // In case OK button has been grayed-out after several tries
+            this.OKButton.IsEnabled = true; // OK starts grayed-out until the data has arrived
         }
 
         private void PermissionsNumberic_TextChanged(object sender, TextChangedEventArgs e)

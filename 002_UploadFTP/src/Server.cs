@@ -281,7 +281,8 @@ namespace UploadFTP
 
         /// <summary>
         /// One-shot callback for the next recursive delete. It is called with null when the stack
-        /// empties and then cleared, so it must be set before DeleteDirectory is called.
+        /// empties and no queued delete follows, and then cleared, so it must be set before
+        /// DeleteDirectory is called.
         /// </summary>
         public OnRequestComplete ComplexOnCompleteMethod { get; set; }
 
@@ -400,9 +401,9 @@ namespace UploadFTP
                 if (CoreThread.SetStatusText != null)
                     CoreThread.SetStatusText(Resources.FinishedDeleting);
 
-                // Runs after the lock is released, so a queued delete may already have started by
-                // the time this callback is called.
-                if (ComplexOnCompleteMethod != null)
+                // Skipped while a queued delete has taken the lock again, so after a delete of
+                // several folders it is called once the last one is gone.
+                if (ComplexOnCompleteMethod != null && !IsComplexStackLocked)
                 {
                     ComplexOnCompleteMethod(null);
                     ComplexOnCompleteMethod = null;
@@ -486,9 +487,10 @@ namespace UploadFTP
                 {
                     UploadDirectory(dir, remote + FileData.ExtractFileName(dir, false), canOverwrite, null, completeCallback, byUser, true, basicDir);
                 }
-            // Removes the top call's guard unit once everything below it is queued.
-            if (!isNotFirstCall && FileCounters.ContainsKey(remote))
-                FileCounters[remote] = (int)FileCounters[remote] - 1;
+            // Removes the top call's guard unit once everything below it is queued, through the
+            // wrapper, so a tree with no files completes here.
+            if (!isNotFirstCall)
+                completeCallback(null);
 
             // Runs as soon as the requests are queued, not when they finish. Nested calls pass
             // null here.
@@ -569,19 +571,16 @@ namespace UploadFTP
                     if (FileCounters.ContainsKey(basicDir))
                         FileCounters[basicDir] = (int)FileCounters[basicDir] + 1;
                 }
-                // Each completed listing takes one back off the counter.
-                if (FileCounters.ContainsKey(basicDir))
-                    FileCounters[basicDir] = (int)FileCounters[basicDir] - 1;
+                // Each completed listing takes its folder's unit (the guard for the top one) back
+                // off the counter, through the wrapper that fires at zero.
+                completeCallback(null);
 
                 // Only the top call runs completeMethod, which happens once the top listing is
-                // queued, and then takes off one more unit.
+                // queued.
                 if (!isNotFirstCall)
                 {
                     if (completeMethod != null)
                         completeMethod(null);
-
-                    if (FileCounters.ContainsKey(basicDir))
-                        FileCounters[basicDir] = (int)FileCounters[basicDir] - 1;
                 }
 
             }));

@@ -254,14 +254,14 @@ namespace UploadFTP
 
           if (putToPauseOrBack)
             fd.RefreshIcon();
+        }
 
-          // wyczyść informację o folderze z cache direcory, żeby lista została przeładowana od nowa
-          if ((finished) && (IsUploading))
-          {
-            Server s = ServerList.byName(ServerName);
-            if (s != null)
-              CoreThread.RemoveFromCache(s.ID, FileData.GetParentDirectory(FullRemoteName));
-          }
+        // wyczyść informację o folderze z cache direcory, żeby lista została przeładowana od nowa
+        if ((finished) && (IsUploading))
+        {
+          Server s = ServerList.byName(ServerName);
+          if (s != null)
+            CoreThread.RemoveFromCache(s.ID, FileData.GetParentDirectory(FullRemoteName));
         }
       }
       
