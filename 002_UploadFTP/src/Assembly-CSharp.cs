@@ -165,18 +165,18 @@ namespace UploadFTP
         }
         /// <summary>
         /// Overload that restores a file with its recorded update time, size and check time. The
-        /// fields are set before the entry joins the list, so the list never holds a half-filled
-        /// entry. existsOnBoth defaults to false.
+        /// entry joins the list with its other fields set before LastFileUpdate, whose setter
+        /// starts a sync. existsOnBoth defaults to false.
         /// </summary>
         public void AddFile(string localName, string remoteName, int serverID, bool isDirectory,
             DateTime lastFileUpdate, long lastFileSize, DateTime lastCheckTime, bool existsOnBoth = false)
         {
             SyncFile f = new SyncFile(localName, remoteName, serverID, isDirectory, this);
-            f.LastFileUpdate = lastFileUpdate;
             f.LastFileSize = lastFileSize;
             f.LastCheckTime = lastCheckTime;
             f.ExistsOnBoth = existsOnBoth;
             files.Add(f);            
+            f.LastFileUpdate = lastFileUpdate;
         }
 
         /// <summary>
@@ -190,11 +190,12 @@ namespace UploadFTP
         }
 
         /// <summary>
-        /// Passes false to Synchronize for every entry, in list order.
+        /// Passes false to Synchronize for every entry, in list order, over a copy of the list,
+        /// since a sync may add or remove entries.
         /// </summary>
         public void ForceSynchronize()
         {
-            foreach (SyncFile f in files)
+            foreach (SyncFile f in files.ToArray())
                 f.Synchronize(false);
         }
 

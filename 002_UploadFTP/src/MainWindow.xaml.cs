@@ -524,6 +524,11 @@ namespace UploadFTP
             int id = 0;
             foreach (Server s in ServerList.Servers)
                 id = Math.Max(id, s.ID + 1);
+            // Tasks and sync files keep the IDs of deleted servers, so those are not given out again.
+            foreach (STask task in Scheduler.Scheduler.Tasks)
+                id = Math.Max(id, task.ServerID + 1);
+            foreach (SyncFile f in SyncSessionsList.Sessions.SelectMany(session => session.Files))
+                id = Math.Max(id, f.ServerID + 1);
             Server server = new Server(id);
             server.ServerInfo = wnd.currentServer;
             ServerList.Servers.Add(server);
@@ -707,7 +712,7 @@ namespace UploadFTP
         {
             bool isRemote = ActiveFileListTab == (int)FileListType.REMOTE;
             FileData file = Selected(isRemote ? RightFileList : LeftFileList).FirstOrDefault();
-            if (ActiveServer < 0 || file == null)
+            if (ActiveServer < 0 || file == null || isRemote && LocalDir == "")
                 return;
             ChooseSyncSessionWindow choose = new ChooseSyncSessionWindow() { Owner = this };
             if (choose.ShowDialog() != true || choose.ChosenSession < 0)

@@ -104,6 +104,7 @@ namespace UploadFTP
             currentTask.LocalName = TaskLocalFileName.Text;
             currentTask.RemoteName = TaskRemoteFileName.Text;
             currentTask.Type = (SchedulerTask)TaskType.SelectedIndex;
+            currentTask.IsFolder = TaskIsDirectory.IsChecked == true;
             try
             {
                 currentTask.Time = new DateTime(TaskDate.SelectedDate.Value.Year,

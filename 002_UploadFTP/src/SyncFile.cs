@@ -588,10 +588,10 @@ namespace UploadFTP
                 DateTime.Now - this.LastCheckTime >= SyncSession.CheckPeriod[this.owner.Frequency - 1])
             {    // check if the synchronized time is over the standard
                 this.Synchronize();
-            }
 
-            // update the last sync. time
-            this.lastCheckTime = DateTime.Now;
+                // update the last sync. time
+                this.lastCheckTime = DateTime.Now;
+            }
         }
     }
 }
