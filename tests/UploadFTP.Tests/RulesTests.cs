@@ -43,6 +43,11 @@ namespace UploadFTP.Tests
             Assert.Equal("budget plan.xlsx", FtpFileData.ParseWindows("07-04-19  09:15AM   2048 budget plan.xlsx").Name);
             Assert.Equal(new DateTime(2024, 2, 29), FtpFileData.ParseUnix("-rw-r--r--  1 ftp ftp  1 Feb 29  2024 leap").Date);
 
+            // A link's name ends before " -> "; a Windows name of three words is still read as Windows.
+            Assert.Equal("latest", FtpFileData.ParseUnix("lrwxrwxrwx 1 ftp ftp 13 Dec 18 13:47 latest -> target doc.txt").Name);
+            string threeWords = "07-04-19  09:15AM   4096 my budget plan.xlsx";
+            Assert.Equal("my budget plan.xlsx", (FtpFileData.CheckIfWindows(threeWords) ? FtpFileData.ParseWindows(threeWords) : FtpFileData.ParseUnix(threeWords)).Name);
+
             // A listing's "total" line parses to "\n", which the client leaves out.
             Assert.Equal("\n", FtpFileData.ParseWindows("total 8").Name);
         }

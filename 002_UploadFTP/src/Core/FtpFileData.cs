@@ -1,8 +1,8 @@
 /*
  * Parses one line of a server's directory listing into a name, date, permission number, size and
- * directory flag. CheckIfWindows picks the format by counting space-separated fields, then
+ * directory flag. CheckIfWindows picks the format by the line's first character, then
  * ParseUnix or ParseWindows reads each field by its position, and the name is the rest of the
- * line. A value that fails to parse falls
+ * line (for a link, up to " -> "). A value that fails to parse falls
  * back on its own: -1 for size and permissions, MinValue for the date. A line with too few fields
  * yields a Name of "\n", which callers can test for.
  */
@@ -71,12 +71,12 @@ namespace UploadFTP.Core
         }
 
         /// <summary>
-        /// A Unix long listing line has nine fields and a Windows one has four (date, time, size or
-        /// &lt;DIR&gt;, name), so fewer than six fields means Windows.
+        /// A Windows listing line starts with its date (a digit) and a Unix one with its type
+        /// letter, so a leading digit means Windows.
         /// </summary>
         public static bool CheckIfWindows(string input)
         {
-            return (input.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length<6);
+            return input.Length > 0 && char.IsDigit(input[0]);
         }
 
         public static FtpFileData ParseUnix(string input)
@@ -129,8 +129,13 @@ namespace UploadFTP.Core
                         data.Date = DateTime.MinValue;
                     }
                 }
-                // The name is the rest of the line from the ninth field on, spaces included.
+                // The name is the rest of the line from the ninth field on, spaces included; a
+                // link's name ends where " -> " begins.
                 data.Name = fieldToEnd(input, 8);
+                if (source[0][0] == 'l')
+                {
+                    data.Name = data.Name.Split(new string[] { " -> " }, StringSplitOptions.None)[0];
+                }
             }
             catch (Exception exception2)
             {
