@@ -89,7 +89,8 @@ namespace UploadFTP
         //to hide list
         private void Window_MouseLeave(object sender, MouseEventArgs e)
         {
-            
+            if (toHideTimer != null)
+                toHideTimer.Stop();
             toHideTimer = new System.Windows.Threading.DispatcherTimer();
 
             toHideTimer.Tick += new EventHandler(HideList);

@@ -245,11 +245,11 @@ namespace UploadFTP
                 if (name.Contains(splitsymbol))
                 {
                     name = name.Substring(name.LastIndexOf(splitsymbol) + 1);
-                    if (removeExt && name.Contains('.'))
-                    {
-                        name = name.Substring(0, name.LastIndexOf('.'));
-                    }
                 }
+            }
+            if (removeExt && name.Contains('.'))
+            {
+                name = name.Substring(0, name.LastIndexOf('.'));
             }
             return name;
         }

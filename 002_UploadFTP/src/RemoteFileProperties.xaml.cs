@@ -97,10 +97,10 @@ namespace UploadFTP
                 // Clearing the text fires TextChanged again, and that call's parse of the empty
                 // string fails, so it returns without touching the boxes.
                 PermissionsNumberic.Text = "";
-                PermissionsNumberic.IsEnabled = false;
             }
             
-            // Enable or disable all checkboxes
+            // Enable or disable the text box and all checkboxes
+            PermissionsNumberic.IsEnabled = permissionSupport;
             PUserRead.IsEnabled = permissionSupport;
             PUserWrite.IsEnabled = permissionSupport;
             PUserExecute.IsEnabled = permissionSupport;

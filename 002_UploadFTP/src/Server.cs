@@ -131,8 +131,9 @@ namespace UploadFTP
         }
 
         /// <summary>
-        /// Tag carries the overwrite flag here and in DownloadFileFrom. In the other request
-        /// methods it carries the silent flag. completeMethod and completeTransfer are stored
+        /// Tag carries the overwrite flag here and in DownloadFileFrom, and the folder flag in
+        /// GetFileProperties, where ByUser carries the opposite of silent. In the other request
+        /// methods Tag carries the silent flag. completeMethod and completeTransfer are stored
         /// separately on the request.
         /// </summary>
         public int UploadFileTo(string filename, string address, bool canOverwrite, OnRequestComplete completeMethod = null, OnRequestComplete completeTransfer = null, bool byUser = true)
@@ -260,7 +261,7 @@ namespace UploadFTP
             req.RemoteName = address;
             req.Tag = isFolder;
             req.OnComplete = completeMethod;
-            req.Tag = silent;
+            req.ByUser = !silent;
             CoreThread.ProcessRequest(req);
 
             return req.ID;
@@ -469,7 +470,8 @@ namespace UploadFTP
             {
                 // A folder that cannot be read is reported in the status bar and then skipped. The
                 // loops below test for null, so nothing is queued from it.
-                CoreThread.SetStatusText(Resources.RequestError);
+                if (CoreThread.SetStatusText != null)
+                    CoreThread.SetStatusText(Resources.RequestError);
             }
 
             if (files != null)

@@ -58,9 +58,9 @@ namespace UploadFTP
 
         void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Once a finished fade-out has hidden the window, no question is asked and the stored
-            // result stands.
-            if (this.Visibility == Visibility.Visible)
+            // Once the button has cancelled the check, or a finished fade-out has hidden the window,
+            // no question is asked and the stored result stands.
+            if (this.Visibility == Visibility.Visible && !worker.CancellationPending)
             {
                 if ((bool)e.Result)
                 {

@@ -63,7 +63,7 @@ namespace UploadFTP
         }
         private void addLocalFolder(string localName, string remoteName)
         {
-            if (!Directory.Exists(localName))
+            if (!Directory.Exists(localName) || worker.CancellationPending)
                 return;
 
             foreach (string localFullName in Directory.GetFiles(localName))
@@ -96,10 +96,11 @@ namespace UploadFTP
             // make the sync object for the folder
             ServerList.GetServerLink(serverID).GetDirectoryList(remoteName, (fileList) =>
             {
-                createdFoldersCount++;
-
-                if (fileList == null)
+                if (fileList == null || worker.CancellationPending)
+                {
+                    createdFoldersCount++;
                     return;
+                }
                 List<FileData> files = fileList as List<FileData>;
                 foreach (FileData file in files)
                 {
@@ -112,6 +113,8 @@ namespace UploadFTP
                         addRemoteFolder(file.FullName, localName + FileData.ExtractFileName(file.FullName, false) + '\\');
                     }
                 }
+                // Counted after its subfolders, so the wait loop cannot find the counts equal before they are added.
+                createdFoldersCount++;
             }, true, false);
         }
 
@@ -136,7 +139,7 @@ namespace UploadFTP
                     ProcessProgressBar.Maximum = addedFoldersCount;
                     ProcessProgressBar.Value = 0;
                 }));
-                while (this.createdFoldersCount < this.addedFoldersCount)
+                while (this.createdFoldersCount < this.addedFoldersCount && !worker.CancellationPending)
                 {
                     Thread.Sleep(250);
 
@@ -156,7 +159,7 @@ namespace UploadFTP
                     ProcessProgressBar.Value = 0;
                 }));
                 addRemoteFolder(this.folderName, this.exFolderName);
-                while (this.createdFoldersCount < this.addedFoldersCount)
+                while (this.createdFoldersCount < this.addedFoldersCount && !worker.CancellationPending)
                 {
                     Thread.Sleep(250);
 

@@ -125,9 +125,12 @@ namespace UploadFTP
         }
         public void Synchronize(bool forceSync = false)
         {
-            if (this.isSynchronizing)
-                return;
-            this.isSynchronizing = true;
+            lock (this)
+            {
+                if (this.isSynchronizing)
+                    return;
+                this.isSynchronizing = true;
+            }
 
             Server server = ServerList.byID(this.serverID);
             if (server == null)
@@ -201,20 +204,21 @@ namespace UploadFTP
                                     }
                                     catch (Exception)
                                     {
+                                        this.isSynchronizing = false;
+                                        return;
                                     }
                                     OnRequestComplete onBackupOk = (e) =>
                                     {
                                         CoreThread.SetStatus(String.Format(UploadFTP.Properties.Resources.SyncingNotify, FileData.ExtractFileName(this.localName, false), this.ftpName));
                                         if (!this.isDirectory)
-                                            server.DownloadFileFrom(this.ftpName + TEMPFILESUFFIX, this.localName, true, null);
-                                        if (!this.isDirectory)
-                                            server.UploadFileTo(this.localName + TEMPFILESUFFIX, this.ftpName, true, null);
+                                            server.DownloadFileFrom(this.ftpName, this.localName, true, null);
                                         this.lastFileUpdate = DateTime.Now;
                                         this.isSynchronizing = false;
                                     };
+                                    // The newer remote file stays as it is; only an older remote backup
+                                    // is removed, so that undo leaves the remote side alone.
                                     if (!this.isDirectory)
-                                        server.DeleteFile(this.ftpName + TEMPFILESUFFIX, (e) =>
-                                            server.RenameFile(this.ftpName, this.ftpName + TEMPFILESUFFIX, onBackupOk, true), true);
+                                        server.DeleteFile(this.ftpName + TEMPFILESUFFIX, onBackupOk, true);
                                 }
                                 else
                                 {
@@ -266,6 +270,8 @@ namespace UploadFTP
                         };
                         if (!this.isDirectory)
                             server.DeleteFile(this.ftpName, onDeleteOk, true);
+                        else
+                            onDeleteOk(null);
                     }
                 };
                 server.GetFileProperties(this.ftpName + TEMPFILESUFFIX, this.isDirectory, onRestoreOk, true);
@@ -292,6 +298,9 @@ namespace UploadFTP
                 }
                 catch (Exception)
                 {
+                    CoreThread.SetStatus(String.Format(UploadFTP.Properties.Resources.CouldntRestore, FileData.ExtractFileName(this.localName, false)));
+                    this.isSynchronizing = false;
+                    return;
                 }
                 CoreThread.SetStatus(String.Format(UploadFTP.Properties.Resources.RestoreFileOK, this.ftpName));
                 this.isSynchronizing = false;
@@ -461,7 +470,7 @@ namespace UploadFTP
                 else
                 {
                     if (!forced && (Math.Abs((filepProp.LastWritingTime.Time - this.lastFileUpdate).TotalSeconds) <= 1 ||
-                        (filepProp.Size.Value >= 0 && this.lastFileSize != filepProp.Size.Value)
+                        (filepProp.Size.Value >= 0 && this.lastFileSize == filepProp.Size.Value)
                     ))
                     {    // same last update time
                         if (action != null)
@@ -489,11 +498,18 @@ namespace UploadFTP
                         {
                             try
                             {
-                                if (!this.isDirectory)
+                                if (!this.isDirectory && File.Exists(localName))
+                                {
+                                    if (File.Exists(localName + TEMPFILESUFFIX))
+                                        File.Delete(localName + TEMPFILESUFFIX);
                                     File.Move(localName, localName + TEMPFILESUFFIX);
+                                }
                             }
                             catch (Exception)
-                            { }
+                            {
+                                this.isSynchronizing = false;
+                                return;
+                            }
                         }
 
                         if (!this.isDirectory)

@@ -249,12 +249,15 @@ namespace UploadFTP
 
         /// <summary>
         /// Runs the worker without an argument, so DoWork clears paused, but only after it has read
-        /// paused to decide that the client should resume.
+        /// paused to decide that the client should resume. The pause's pending cancel is dropped
+        /// first, so it cannot cancel the new run.
         /// </summary>
         public void Resume()
         {
             if (started && !finished && !worker.IsBusy && paused)
             {
+                stopCancellationTimer();
+                toCancel = false;
                 worker.RunWorkerAsync();
             }
         }
@@ -408,6 +411,7 @@ namespace UploadFTP
                 if (worker.CancellationPending)
                 {
                     client.Close();
+                    stopProcessTimer();
                     return;
                 }
 
@@ -441,6 +445,7 @@ namespace UploadFTP
                 if (worker.CancellationPending)
                 {
                     client.Close();
+                    stopProcessTimer();
                     return;
                 }
                 try
@@ -473,10 +478,11 @@ namespace UploadFTP
                 Pause();
             }
 
-            // The client returned with bytes still missing and nobody asked to stop. A separate
-            // thread is used because restartTransfering must wait for this worker to end, which
-            // happens only after this return.
-            if (Data.transferred < Data.FileSize && !toCancel && !paused)
+            // The client returned with bytes still missing and nobody asked to stop; a cancel from
+            // restartTransfering means it runs the worker again itself. A separate thread is used
+            // because restartTransfering must wait for this worker to end, which happens only after
+            // this return.
+            if (Data.transferred < Data.FileSize && !toCancel && !paused && !worker.CancellationPending)
             {
                 ThreadStart newTask = new ThreadStart(delegate () { restartTransfering(null); });
                 new Thread(newTask).Start();

@@ -711,7 +711,7 @@ namespace UploadFTP
         for (int i = 0; i < lvTransfers.Count; i++)
         {
           //uruchom transfery, które nie zostały uruchomione i mieszczą się w 5
-          if (!lvTransfers[i].IsStarted && (i <= 5))
+          if (!lvTransfers[i].IsStarted && (i < 5))
           {
             TransferThread tt = null;
             foreach (TransferThread t in transfers)

@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace UploadFTP.Tests
@@ -81,6 +85,51 @@ namespace UploadFTP.Tests
             FtpServer.WaitFor(() => t.Finished);
             Assert.Equal(kept, t.Data.Offset);
             Assert.Equal(content, File.ReadAllBytes(local));
+        }
+
+        /// <summary>
+        /// A port that relays each control connection to the test server, two seconds late, so
+        /// that every login takes that long.
+        /// </summary>
+        private int SlowLoginPort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    Task.Run(() =>
+                    {
+                        using (client)
+                        using (TcpClient server = new TcpClient("127.0.0.1", ftp.Port))
+                        {
+                            Thread.Sleep(2000);
+                            client.GetStream().CopyToAsync(server.GetStream());
+                            server.GetStream().CopyTo(client.GetStream());
+                        }
+                    });
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public void TransferStartedPausedWaitsForResume()
+        {
+            File.WriteAllBytes(local, content);
+            ServerData data = ftp.Data();
+            data.Port = SlowLoginPort();
+            TransferThread t = new TransferThread(new Server(1) { ServerInfo = data }, local, "/startpaused.bin", true, true);
+            t.Start(true);
+            // The pause's cancel comes during the login; the watchdog (8.5 s) must not run it again.
+            Thread.Sleep(12000);
+            Assert.True(t.Paused);
+            Assert.False(File.Exists(ftp.PathOf("startpaused.bin")));
+            t.Resume();
+            FtpServer.WaitFor(() => t.Finished);
+            Assert.Equal(content, File.ReadAllBytes(ftp.PathOf("startpaused.bin")));
         }
 
         [Fact]

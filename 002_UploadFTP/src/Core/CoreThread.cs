@@ -46,14 +46,16 @@ namespace UploadFTP.Core
             }
             else
             {
-                Requests.Enqueue(request);
+                lock (Requests)
+                    Requests.Enqueue(request);
                 return true;
             }
         }
 
         public static void CancelRequest(int id)
         {
-            CancelIDs.Add(id);
+            lock (CancelIDs)
+                CancelIDs.Add(id);
         }
 
         public static void RemoveFromCache(int serverID, string path)
@@ -87,10 +89,13 @@ namespace UploadFTP.Core
 
         private static bool IsCanceled(FTPRequest request)
         {
-            if (CancelIDs.Contains(request.ID))
+            lock (CancelIDs)
             {
-                CancelIDs.RemoveAt(CancelIDs.IndexOf(request.ID));
-                return true;
+                if (CancelIDs.Contains(request.ID))
+                {
+                    CancelIDs.RemoveAt(CancelIDs.IndexOf(request.ID));
+                    return true;
+                }
             }
             return false;
         }
@@ -118,12 +123,14 @@ namespace UploadFTP.Core
         {
             while (true)
             {
-                if (Requests.Count == 0)
+                FTPRequest request;
+                lock (Requests)
+                    request = Requests.Count == 0 ? null : Requests.Dequeue();
+                if (request == null)
                 {
                     Thread.Sleep(50);
                     continue;
                 }
-                FTPRequest request = Requests.Dequeue();
                 if (IsCanceled(request) || string.IsNullOrEmpty(request.RemoteName)) continue;
                 FtpClient client = request.Sender.Client;
                 switch (request.Type)
@@ -355,14 +362,14 @@ namespace UploadFTP.Core
                             client.Close();
                             if (!ProcessRequest(request))
                             {
-                                if (request.Tag == null || !(bool)request.Tag)
+                                if (request.ByUser)
                                 {
                                     SetStatus(string.Format(Properties.Resources.RequestError, ex.Message));
                                 }
+                                props.LastWritingTime = new FileDateTime(DateTime.MinValue);
                             }
                             else
                             {
-                                props.LastWritingTime = new FileDateTime(DateTime.MinValue);
                                 continue;
                             }
                         }
