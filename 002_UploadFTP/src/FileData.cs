@@ -10,7 +10,7 @@ namespace UploadFTP
         private string name;
         private string fullName;
         private FileDateTime date;
-        private bool istransferring = false;
+        private bool isTransferring = false;
         private bool isFolder = false;
         private bool isDrive = false;
         private bool isEmpty = false;
@@ -54,7 +54,7 @@ namespace UploadFTP
             set 
             {
                 this.iconName = value;
-                if (istransferring == false)
+                if (isTransferring == false)
                 {
                     this.SetValue(IconProperty, iconName);
                 }
@@ -68,7 +68,7 @@ namespace UploadFTP
 
         private string getIcon()
         {
-            if (istransferring == false)
+            if (isTransferring == false)
             {
                 return iconName;
             }
@@ -142,13 +142,13 @@ namespace UploadFTP
             }
         }
 
-        public bool Istransferring
+        public bool IsTransferring
         {
-            get { return this.istransferring; }
+            get { return this.isTransferring; }
             set
             {
-                this.istransferring = value;
-                if (this.istransferring == false)
+                this.isTransferring = value;
+                if (this.isTransferring == false)
                 {
                     this.TransferID = -1;
                 }
@@ -160,7 +160,7 @@ namespace UploadFTP
         {
             get 
             {
-                if (istransferring == false) return -1;
+                if (isTransferring == false) return -1;
                 return (int)GetValue(TransferIDProperty); 
             }
             set 
@@ -168,7 +168,7 @@ namespace UploadFTP
                 this.SetValue(TransferIDProperty, value);
                 if (value >= 0)
                 {
-                    this.Istransferring = true;
+                    this.IsTransferring = true;
                 }
             }
         }

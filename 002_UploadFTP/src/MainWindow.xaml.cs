@@ -140,7 +140,7 @@ namespace UploadFTP
             {
                 StatusText.Text = ex.Message;
             }
-            App.AppTransferQueue.AddtransferringFiles(files, LocalDir, true);
+            App.AppTransferQueue.AddTransferringFiles(files, LocalDir, true);
             ShowFiles(LeftFileList, files, leftSort);
             LocalPath.Text = LocalDir;
         }
@@ -165,7 +165,7 @@ namespace UploadFTP
                     files.Add(NewFile("[..]", FileData.GetParentDirectory(dir), true, -1, DateTime.MinValue));
                 foreach (FileData f in (List<FileData>)result)
                     files.Add(NewFile(f.Name, f.FullName, f.IsFolder, f.Size.Value, f.Date.Time));
-                App.AppTransferQueue.AddtransferringFiles(files, dir, false, server.ID);
+                App.AppTransferQueue.AddTransferringFiles(files, dir, false, server.ID);
                 ShowFiles(RightFileList, files, rightSort);
             }, ignoreCache);
         }

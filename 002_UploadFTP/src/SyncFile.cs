@@ -102,7 +102,7 @@ namespace UploadFTP
                 this.watcher = new FileSystemWatcher(FileData.GetParentDirectory(this.localName), FileData.ExtractFileName(this.localName, false));
                 FileSystemEventHandler eventDelegate = (e, o) =>
                 {
-                    if (this.watcherIgnoreStep || App.AppTransferQueue.IsFiletransferring(this.localName, -1))
+                    if (this.watcherIgnoreStep || App.AppTransferQueue.IsFileTransferring(this.localName, -1))
                     {    // disable : checked just one time
                         return;
                     }
@@ -139,7 +139,7 @@ namespace UploadFTP
                 return;
             }
 
-            if (App.AppTransferQueue.IsFiletransferring(this.localName, -1) || App.AppTransferQueue.IsFiletransferring(this.ftpName, -1))
+            if (App.AppTransferQueue.IsFileTransferring(this.localName, -1) || App.AppTransferQueue.IsFileTransferring(this.ftpName, -1))
             {   // prevent from collision with uploading or downloading
                 this.isSynchronizing = false;
                 return;

@@ -28,7 +28,7 @@ namespace UploadFTP
             TimeLeftTextBlock.Text = BasicTransfer.TimeLeft;
             ProgressTextBlock.Text = BasicTransfer.Progress.ToString();
 
-            TransferProgressBar.IsIndeterminate = BasicTransfer.Nottransferring;
+            TransferProgressBar.IsIndeterminate = BasicTransfer.NotTransferring;
             TransferProgressBar.Value = BasicTransfer.Progress;
         }
 

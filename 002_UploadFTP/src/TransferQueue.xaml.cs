@@ -78,7 +78,7 @@ namespace UploadFTP
         {
           SetValue(SizeProperty, value);
           if (value.Value > 0)
-            SetValue(NottransferringProperty, false);
+            SetValue(NotTransferringProperty, false);
           
         }
       }
@@ -117,7 +117,7 @@ namespace UploadFTP
         set
         {
           if ((value) && (Size.Value == 0))
-            SetValue(NottransferringProperty, false);
+            SetValue(NotTransferringProperty, false);
 
           isPaused = value;
         }
@@ -135,9 +135,9 @@ namespace UploadFTP
         set;
       }
 
-      public bool Nottransferring
+      public bool NotTransferring
       {
-        get { return (bool)GetValue(NottransferringProperty); }
+        get { return (bool)GetValue(NotTransferringProperty); }
       }
 
       public static readonly DependencyProperty ProgressProperty =
@@ -150,12 +150,12 @@ namespace UploadFTP
         DependencyProperty.Register("SpeedLimit", typeof(TransferSpeed), typeof(LVTransfer), new UIPropertyMetadata(null));
       public static readonly DependencyProperty TimeLeftProperty =
         DependencyProperty.Register("TimeLeft", typeof(string), typeof(LVTransfer), new UIPropertyMetadata(null));
-      public static readonly DependencyProperty NottransferringProperty =
-        DependencyProperty.Register("Nottransferring", typeof(bool), typeof(LVTransfer), new UIPropertyMetadata(null));
+      public static readonly DependencyProperty NotTransferringProperty =
+        DependencyProperty.Register("NotTransferring", typeof(bool), typeof(LVTransfer), new UIPropertyMetadata(null));
 
       public LVTransfer()
       {
-        SetValue(NottransferringProperty, true);
+        SetValue(NotTransferringProperty, true);
       }
 
       // Aktualizowanie informacji o stanie transferu
@@ -197,7 +197,7 @@ namespace UploadFTP
         Progress = ValueSmooth(Progress, data.Percentage, 100);
 
         // Aktualizacja rozmiaru pliku
-        if (Nottransferring)
+        if (NotTransferring)
         {
           Size = new FileSize(data.FileSize, true);
 
@@ -250,7 +250,7 @@ namespace UploadFTP
         {
           fd.Size = Size;
           fd.Date = new FileDateTime(DateTime.Now);
-          fd.Istransferring = !finished;
+          fd.IsTransferring = !finished;
 
           if (putToPauseOrBack)
             fd.RefreshIcon();
@@ -470,7 +470,7 @@ namespace UploadFTP
     }
 
     // sprawdź, czy plik jest w trakcie transferu
-    public bool IsFiletransferring(string name, int serverID = -1)
+    public bool IsFileTransferring(string name, int serverID = -1)
     {
       foreach (TransferThread t in transfers)
       {
@@ -485,7 +485,7 @@ namespace UploadFTP
     // dodaj pliki istniejące w transferze do listy plików. 
     // Musi tu być ServerID, gdyż w wypadku wgrywania pliku, lokalna
     // scieżka nie odpowiada ścieżce zdalnej.
-    public void AddtransferringFiles(List<FileData> files, string path, bool local, int serverID = -1)
+    public void AddTransferringFiles(List<FileData> files, string path, bool local, int serverID = -1)
     {
       if (files == null)
         return;
@@ -590,7 +590,7 @@ namespace UploadFTP
           sumUploadCount++;
 
           if (t.SpeedLimit < 0) // wtedy będzie uśrednianie całkowitej szybkości
-            commonUploadSpeed.AddNewData(t.Data.transferred - t.Data.Offset, DateTime.Now - t.Data.TimeOffset);
+            commonUploadSpeed.AddNewData(t.Data.Transferred - t.Data.Offset, DateTime.Now - t.Data.TimeOffset);
         }
         else
         {
@@ -598,13 +598,13 @@ namespace UploadFTP
           sumDownloadCount++;
 
           if (t.SpeedLimit < 0) // wtedy będzie uśrednianie całkowitej szybkości
-            commonDownloadSpeed.AddNewData(t.Data.transferred - t.Data.Offset, DateTime.Now - t.Data.TimeOffset);
+            commonDownloadSpeed.AddNewData(t.Data.Transferred - t.Data.Offset, DateTime.Now - t.Data.TimeOffset);
         }
 
         // aktualizowanie sum
         if ((t.Data.FileSize > 0) && (!t.Finished))
         {
-          totalTransfer += t.Data.transferred;
+          totalTransfer += t.Data.Transferred;
           totalSize += t.Data.FileSize;
         }
 
@@ -627,7 +627,7 @@ namespace UploadFTP
         }
         else
         {
-          if (lvTransfers[idxLVT].Nottransferring)
+          if (lvTransfers[idxLVT].NotTransferring)
             if (t.Data.FileSize > 0)
               refreshTimer.Tag = 0; // upewniamy się, że odświeżenie wykona się natychmiast
           lvTransfers[idxLVT].SyncWithTransferThread(t);
@@ -725,17 +725,17 @@ namespace UploadFTP
           }
 
           // wyszukuj najwyzszy
-          if ((maxUploadPriority == -1) && lvTransfers[i].IsUploading && !lvTransfers[i].Nottransferring)
+          if ((maxUploadPriority == -1) && lvTransfers[i].IsUploading && !lvTransfers[i].NotTransferring)
           {
             maxUploadPriority = lvTransfers[i].Priority;
             lvTransfers[i].SpeedLimit = new TransferSpeed(uploadLimit, false);
           }
-          else if ((maxDownloadPriority == -1) && !lvTransfers[i].IsUploading  && !lvTransfers[i].Nottransferring )
+          else if ((maxDownloadPriority == -1) && !lvTransfers[i].IsUploading  && !lvTransfers[i].NotTransferring )
           {
             maxDownloadPriority = lvTransfers[i].Priority;
             lvTransfers[i].SpeedLimit = new TransferSpeed(downloadLimit, false);
           }
-          else if (lvTransfers[i].Nottransferring)
+          else if (lvTransfers[i].NotTransferring)
           {
             lvTransfers[i].SpeedLimit = new TransferSpeed(-1, true); //Nie ma pliku do pobrania, priorytet, żeby nie zabierało czasu
           }

@@ -30,7 +30,7 @@ namespace UploadFTP
                 if (!started) //If not started then it has the lowest priority.
                     return (double)-1 / (double)(TransferID); //The first ones will have the highest priority.
                 else
-                  return (double)1/(double)((tData.FileSize - tData.transferred) / 100 + 1); //The closer to completed a transfer is the higher its priority.
+                  return (double)1/(double)((tData.FileSize - tData.Transferred) / 100 + 1); //The closer to completed a transfer is the higher its priority.
             }
         }
         /// <summary>
@@ -151,7 +151,7 @@ namespace UploadFTP
 
         /// <summary>
         /// The latest snapshot passed in by the client's progress callback. Priority and the
-        /// restart checks read its FileSize and transferred.
+        /// restart checks read its FileSize and Transferred.
         /// </summary>
         TransferData tData;
 
@@ -345,9 +345,9 @@ namespace UploadFTP
                 // Restarts when bytes remain, or when FileSize is 0, meaning the size was not
                 // known yet. If everything arrived, it only marks the transfer finished, without a
                 // new run.
-                if (!finished && !worker.IsBusy && (Data.transferred < Data.FileSize || Data.FileSize == 0))
+                if (!finished && !worker.IsBusy && (Data.Transferred < Data.FileSize || Data.FileSize == 0))
                     worker.RunWorkerAsync(); // so this passes null; meaning "resume not paused"
-                else if (Data.transferred == Data.FileSize && Data.FileSize > 0 && !finished)
+                else if (Data.Transferred == Data.FileSize && Data.FileSize > 0 && !finished)
                     finished = true;
             }
         }
@@ -482,7 +482,7 @@ namespace UploadFTP
             // restartTransfering means it runs the worker again itself. A separate thread is used
             // because restartTransfering must wait for this worker to end, which happens only after
             // this return.
-            if (Data.transferred < Data.FileSize && !toCancel && !paused && !worker.CancellationPending)
+            if (Data.Transferred < Data.FileSize && !toCancel && !paused && !worker.CancellationPending)
             {
                 ThreadStart newTask = new ThreadStart(delegate () { restartTransfering(null); });
                 new Thread(newTask).Start();

@@ -55,17 +55,17 @@ namespace UploadFTP.Tests
         [Fact]
         public void TransferDataGivesPercentageAndTimeLeft()
         {
-            Assert.Equal(25, new TransferData() { transferred = 50, FileSize = 200 }.Percentage);
-            Assert.Equal(0, new TransferData() { transferred = 50, FileSize = 0 }.Percentage);
+            Assert.Equal(25, new TransferData() { Transferred = 50, FileSize = 200 }.Percentage);
+            Assert.Equal(0, new TransferData() { Transferred = 50, FileSize = 0 }.Percentage);
 
             // 4 KiB in the two seconds since TimeOffset: 2 KiB/s, so 8 KiB left take 4 s.
             TransferData running = new TransferData()
             {
-                transferred = 4096 + 1000, Offset = 1000, FileSize = 4096 + 1000 + 8192, TimeOffset = DateTime.Now.AddSeconds(-2)
+                Transferred = 4096 + 1000, Offset = 1000, FileSize = 4096 + 1000 + 8192, TimeOffset = DateTime.Now.AddSeconds(-2)
             };
             Assert.InRange(running.CurrentSpeed, 1.9, 2.0);
             Assert.InRange(running.TimeLeft.TotalSeconds, 4.0, 4.2);
-            Assert.Equal(TimeSpan.Zero, new TransferData() { transferred = 10, FileSize = 100, TimeOffset = DateTime.Now }.TimeLeft);
+            Assert.Equal(TimeSpan.Zero, new TransferData() { Transferred = 10, FileSize = 100, TimeOffset = DateTime.Now }.TimeLeft);
         }
 
         [Fact]

@@ -58,7 +58,7 @@ namespace UploadFTP.Tests
         {
             File.WriteAllBytes(local, content);
             TransferThread t = Start("/paused.bin", true, true, 100);
-            FtpServer.WaitFor(() => t.Data.transferred > 50 * 1024);
+            FtpServer.WaitFor(() => t.Data.Transferred > 50 * 1024);
             t.Pause();
             Assert.True(t.Paused);
             // After the paused run and its cancel timer have ended.
@@ -76,7 +76,7 @@ namespace UploadFTP.Tests
         {
             File.WriteAllBytes(ftp.PathOf("pausedown.bin"), content);
             TransferThread t = Start("/pausedown.bin", false, true, 100);
-            FtpServer.WaitFor(() => t.Data.transferred > 50 * 1024);
+            FtpServer.WaitFor(() => t.Data.Transferred > 50 * 1024);
             t.Pause();
             System.Threading.Thread.Sleep(2000);
             long kept = new FileInfo(local).Length;
@@ -137,7 +137,7 @@ namespace UploadFTP.Tests
         {
             File.WriteAllBytes(local, content);
             TransferThread t = Start("/stopped.bin", true, true, 50);
-            FtpServer.WaitFor(() => t.Data.transferred > 0);
+            FtpServer.WaitFor(() => t.Data.Transferred > 0);
             t.Stop();
             Assert.True(t.Finished);
             System.Threading.Thread.Sleep(2000);

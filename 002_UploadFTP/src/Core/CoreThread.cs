@@ -182,7 +182,7 @@ namespace UploadFTP.Core
                                 FullName = client.CurrentDirectory + (file.IsDirectory ? (file.Name + "/") : file.Name),
                                 Date = new FileDateTime(file.Date),
                                 Size = new FileSize(file.IsDirectory ? -1 : file.Size, true),
-                                Istransferring = false,
+                                IsTransferring = false,
                                 IsFolder = file.IsDirectory
                             });
                         }
@@ -194,7 +194,7 @@ namespace UploadFTP.Core
                         break;
                     //Delete file
                     case RequestType.DeleteFile:
-                        if (App.AppTransferQueue.IsFiletransferring(request.RemoteName, request.Sender.ID))
+                        if (App.AppTransferQueue.IsFileTransferring(request.RemoteName, request.Sender.ID))
                         {
                             if (request.Tag == null || !(bool)request.Tag)
                             { 
@@ -250,7 +250,7 @@ namespace UploadFTP.Core
                         break;
                     //Rename file
                     case RequestType.RenameFile:
-                        if (App.AppTransferQueue.IsFiletransferring(request.RemoteName, request.Sender.ID))
+                        if (App.AppTransferQueue.IsFileTransferring(request.RemoteName, request.Sender.ID))
                         {
                             if (request.Tag == null || !(bool)request.Tag)
                             {
@@ -379,7 +379,7 @@ namespace UploadFTP.Core
                     case RequestType.SetFileProperties:
                         FileProperties p = request.Properties;
                         if (p.Permissions == -1) continue;
-                        if (App.AppTransferQueue.IsFiletransferring(request.RemoteName, request.Sender.ID))
+                        if (App.AppTransferQueue.IsFileTransferring(request.RemoteName, request.Sender.ID))
                         {
                             if (request.Tag == null || !(bool)request.Tag)
                             {
@@ -411,7 +411,7 @@ namespace UploadFTP.Core
                         break;
                     //make upload
                     case RequestType.Upload:
-                        if (request.Tag.GetType() != typeof(bool) || App.AppTransferQueue.IsFiletransferring(request.LocalName, -1) || App.AppTransferQueue.IsFiletransferring(request.RemoteName, request.Sender.ID))
+                        if (request.Tag.GetType() != typeof(bool) || App.AppTransferQueue.IsFileTransferring(request.LocalName, -1) || App.AppTransferQueue.IsFileTransferring(request.RemoteName, request.Sender.ID))
                         {
                             continue;
                         }
@@ -426,7 +426,7 @@ namespace UploadFTP.Core
                         break;
                     //make download
                     case RequestType.Download:
-                        if (request.Tag.GetType() != typeof(bool) || App.AppTransferQueue.IsFiletransferring(request.LocalName, -1) || App.AppTransferQueue.IsFiletransferring(request.RemoteName, request.Sender.ID))
+                        if (request.Tag.GetType() != typeof(bool) || App.AppTransferQueue.IsFileTransferring(request.LocalName, -1) || App.AppTransferQueue.IsFileTransferring(request.RemoteName, request.Sender.ID))
                         {
                             continue;
                         }

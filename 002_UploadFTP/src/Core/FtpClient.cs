@@ -237,7 +237,7 @@ namespace UploadFTP.Core
         {
             TransferData data = new TransferData()
             {
-                transferred = offset, FileSize = size, Offset = offset, TimeOffset = DateTime.Now, IsUploading = uploading
+                Transferred = offset, FileSize = size, Offset = offset, TimeOffset = DateTime.Now, IsUploading = uploading
             };
             int answer = Report(ref data);
             if (answer == -3)
@@ -258,13 +258,13 @@ namespace UploadFTP.Core
                         break;
                     }
                     to.Write(buffer, 0, read);
-                    data.transferred += read;
+                    data.Transferred += read;
                     answer = Report(ref data);
                     if (answer == -3)
                         break;
                     if (answer > 0)
                     {
-                        double wait = (data.transferred - offset) / (answer * 1024.0) - data.Time.TotalSeconds;
+                        double wait = (data.Transferred - offset) / (answer * 1024.0) - data.Time.TotalSeconds;
                         if (wait > 0)
                             Thread.Sleep(TimeSpan.FromSeconds(wait));
                     }

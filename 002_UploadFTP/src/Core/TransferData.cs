@@ -8,7 +8,7 @@ namespace UploadFTP.Core
 
     public struct TransferData
     {
-        public long transferred { get; set; }
+        public long Transferred { get; set; }
         public long FileSize { get; set; }
         public TimeSpan Time { get; set; }
         /// <summary>
@@ -19,7 +19,7 @@ namespace UploadFTP.Core
         {
             get
             {
-                double num = (this.FileSize - this.transferred) / 0x400L;
+                double num = (this.FileSize - this.Transferred) / 0x400L;
                 if (num <= 0.0 || this.CurrentSpeed <= 0.0)
                 {
                     return TimeSpan.FromSeconds(0.0);
@@ -37,7 +37,7 @@ namespace UploadFTP.Core
                 {
                     return 0;
                 }
-                return (int) ((((double) this.transferred) / ((double) this.FileSize)) * 100.0);
+                return (int) ((((double) this.Transferred) / ((double) this.FileSize)) * 100.0);
             }
         }
         public bool IsUploading { get; set; }
@@ -54,7 +54,7 @@ namespace UploadFTP.Core
                 {
                     return 0.0;
                 }
-                return ((((long) (this.transferred - this.Offset)) / 0x400L) / (DateTime.Now - this.TimeOffset).TotalSeconds);
+                return ((((long) (this.Transferred - this.Offset)) / 0x400L) / (DateTime.Now - this.TimeOffset).TotalSeconds);
             }
         }
     }
