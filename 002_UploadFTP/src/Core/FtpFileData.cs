@@ -40,7 +40,7 @@ namespace UploadFTP.Core
             {
                 if (rmodstr[i] != '-')
                 {
-                    num += ((int)Math.Pow(10.0, (double)(2 - (i / 3)))) * ((int)Math.Pow(2.0, (double)(2 - (i % 3))));
+                    num += (int)Math.Pow(10.0, 2 - i / 3) * (int)Math.Pow(2.0, 2 - i % 3);
                 }
             }
             return num;
@@ -81,8 +81,7 @@ namespace UploadFTP.Core
 
         public static FtpFileData ParseUnix(string input)
         {
-            FtpFileData data;
-            data = new FtpFileData();
+            FtpFileData data = new FtpFileData();
 
             // Expected fields: permissions, links, owner, group, size, month, day, time or year,
             // name.
@@ -122,12 +121,9 @@ namespace UploadFTP.Core
                         data.Date = DateTime.MinValue;
                     }
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
-                    if (exception != null)
-                    {
-                        data.Date = DateTime.MinValue;
-                    }
+                    data.Date = DateTime.MinValue;
                 }
                 // The name is the rest of the line from the ninth field on, spaces included; a
                 // link's name ends where " -> " begins.
@@ -137,21 +133,17 @@ namespace UploadFTP.Core
                     data.Name = data.Name.Split(new string[] { " -> " }, StringSplitOptions.None)[0];
                 }
             }
-            catch (Exception exception2)
+            catch (Exception)
             {
-                if (exception2 != null)
-                {
-                    data.Name = "\n";
-                    return data;
-                }
+                data.Name = "\n";
+                return data;
             }
             return data;
         }
 
         public static FtpFileData ParseWindows(string input)
         {
-            FtpFileData data;
-            data = new FtpFileData();
+            FtpFileData data = new FtpFileData();
 
             string[] source = input.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             try
@@ -160,12 +152,9 @@ namespace UploadFTP.Core
                 {
                     data.Date = DateTime.ParseExact(source[0] + " " + source[1], "MM-dd-yy h:mmtt", CultureInfo.InvariantCulture);
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
-                    if (exception != null)
-                    {
-                        data.Date = DateTime.MinValue;
-                    }
+                    data.Date = DateTime.MinValue;
                 }
                 // The third field holds either <DIR> or the size in bytes.
                 data.IsDirectory = source[2] == "<DIR>";
@@ -180,13 +169,10 @@ namespace UploadFTP.Core
                 data.Name = fieldToEnd(input, 3);
                 data.Permissions = -1;
             }
-            catch (Exception exception2)
+            catch (Exception)
             {
-                if (exception2 != null)
-                {
-                    data.Name = "\n";
-                    return data;
-                }
+                data.Name = "\n";
+                return data;
             }
             return data;
         }

@@ -19,7 +19,7 @@ namespace UploadFTP.Core
         {
             get
             {
-                double num = (this.FileSize - this.Transferred) / 0x400L;
+                double num = (this.FileSize - this.Transferred) / 1024;
                 if (num <= 0.0 || this.CurrentSpeed <= 0.0)
                 {
                     return TimeSpan.FromSeconds(0.0);
@@ -37,7 +37,7 @@ namespace UploadFTP.Core
                 {
                     return 0;
                 }
-                return (int) ((((double) this.Transferred) / ((double) this.FileSize)) * 100.0);
+                return (int)((double)this.Transferred / this.FileSize * 100.0);
             }
         }
         public bool IsUploading { get; set; }
@@ -49,12 +49,12 @@ namespace UploadFTP.Core
         {
             get
             {
-                TimeSpan span = (TimeSpan) (DateTime.Now - this.TimeOffset);
+                TimeSpan span = DateTime.Now - this.TimeOffset;
                 if (span.TotalSeconds == 0.0)
                 {
                     return 0.0;
                 }
-                return ((((long) (this.Transferred - this.Offset)) / 0x400L) / (DateTime.Now - this.TimeOffset).TotalSeconds);
+                return (this.Transferred - this.Offset) / 1024 / span.TotalSeconds;
             }
         }
     }
