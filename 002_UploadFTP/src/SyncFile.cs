@@ -253,8 +253,8 @@ namespace UploadFTP
             {
                 OnRequestComplete onRestoreOk = (attr) =>
                 {
-                    FileProperties filepProp = (FileProperties)attr;
-                    if (filepProp.Size == null || filepProp.LastWritingTime == null || filepProp.Size.Value == 0)
+                    FileProperties fileProp = (FileProperties)attr;
+                    if (fileProp.Size == null || fileProp.LastWritingTime == null || fileProp.Size.Value == 0)
                     {    // restoring file doesn't exist
                         CoreThread.SetStatus(String.Format(UploadFTP.Properties.Resources.CouldntRestore, this.ftpName));
                         this.isSynchronizing = false;
@@ -288,7 +288,7 @@ namespace UploadFTP
                 }
                 try
                 {
-                    if (File.Exists(this.localName) && !this.isDirectory && !this.isDirectory)
+                    if (File.Exists(this.localName) && !this.isDirectory)
                     {    // delete with warning!
                         File.Delete(this.localName);
                     }
@@ -443,8 +443,8 @@ namespace UploadFTP
         {
             server.GetFileProperties(ftpName, this.isDirectory, (attr) =>
             {
-                FileProperties filepProp = (FileProperties)attr;
-                if (filepProp.LastWritingTime == null || filepProp.LastWritingTime.Time == DateTime.MinValue)
+                FileProperties fileProp = (FileProperties)attr;
+                if (fileProp.LastWritingTime == null || fileProp.LastWritingTime.Time == DateTime.MinValue)
                 {    // if nothing exists
 
                     // delete from local
@@ -469,8 +469,8 @@ namespace UploadFTP
                 }
                 else
                 {
-                    if (!forced && (Math.Abs((filepProp.LastWritingTime.Time - this.lastFileUpdate).TotalSeconds) <= 1 ||
-                        (filepProp.Size.Value >= 0 && this.lastFileSize == filepProp.Size.Value)
+                    if (!forced && (Math.Abs((fileProp.LastWritingTime.Time - this.lastFileUpdate).TotalSeconds) <= 1 ||
+                        (fileProp.Size.Value >= 0 && this.lastFileSize == fileProp.Size.Value)
                     ))
                     {    // same last update time
                         if (action != null)
@@ -517,7 +517,7 @@ namespace UploadFTP
 
                         this.existsOnBoth = true;
                         this.isSynchronizing = false;
-                        this.lastFileUpdate = filepProp.LastWritingTime.Time;
+                        this.lastFileUpdate = fileProp.LastWritingTime.Time;
                         CoreThread.SetStatus(String.Format(UploadFTP.Properties.Resources.SyncingNotify, FileData.ExtractFileName(localName, false), ftpName));
                     }
                 }
@@ -566,8 +566,8 @@ namespace UploadFTP
                 {    // folder is deleted on FTP...
                     server.GetFileProperties(ftpName, true, (attr) =>
                     {
-                        FileProperties filepProp = (FileProperties)attr;
-                        if (filepProp.LastWritingTime == null || filepProp.LastWritingTime.Time == DateTime.MinValue)
+                        FileProperties fileProp = (FileProperties)attr;
+                        if (fileProp.LastWritingTime == null || fileProp.LastWritingTime.Time == DateTime.MinValue)
                         {
                             if (Directory.Exists(this.localName))
                             {

@@ -224,11 +224,10 @@ namespace UploadFTP
                 // on the UI thread finishes. When called from the UI thread itself, the delegate
                 // runs directly.
                 object canSyncObject = CoreThread.UIDispatcher.Invoke(
-                    (Delegate)new System.Windows.Threading.DispatcherOperationCallback
+                    new System.Windows.Threading.DispatcherOperationCallback
                         (delegate(object syncFile)
                         {
                             SyncFile sf = syncFile as SyncFile;
-                            bool sync = false;
                             SyncPopup sp = new SyncPopup(deleteAlert);
                             // The session name and file name are cut to 14 characters each before
                             // display.
@@ -238,10 +237,9 @@ namespace UploadFTP
                             // screen. For example, a 1920-wide screen and a 300-wide popup give
                             // 1920 − 300 − 36 = 1584. The bottom offset passed to EffectShow uses
                             // the same margin.
-                            sp.Left = System.Windows.SystemParameters.PrimaryScreenWidth - sp.Width - (double)36;
-                            sp.EffectShow(System.Windows.SystemParameters.PrimaryScreenHeight - sp.Height - (double)36);
-                            sync = sp.ToSync;
-                            return sync;
+                            sp.Left = System.Windows.SystemParameters.PrimaryScreenWidth - sp.Width - 36;
+                            sp.EffectShow(System.Windows.SystemParameters.PrimaryScreenHeight - sp.Height - 36);
+                            return sp.ToSync;
                         }
                     ), file);     
                 return (bool)canSyncObject;                

@@ -676,7 +676,7 @@ namespace UploadFTP
       // Jeżeli nie ma plików wymagających przesłania, to rzutujemy 0
       int taskbarVal = 0;
       if (totalSize > 0) 
-        taskbarVal = (int)((double)totalTransfer / (double)totalSize * 100);
+        taskbarVal = (int)((double)totalTransfer / totalSize * 100);
 
       // update okna app
 			App.SetSpeedValues(upSpeed, downSpeed,

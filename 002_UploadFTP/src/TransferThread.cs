@@ -28,9 +28,9 @@ namespace UploadFTP
             get
             {
                 if (!started) //If not started then it has the lowest priority.
-                    return (double)-1 / (double)(TransferID); //The first ones will have the highest priority.
+                    return (double)-1 / TransferID; //The first ones will have the highest priority.
                 else
-                  return (double)1/(double)((tData.FileSize - tData.Transferred) / 100 + 1); //The closer to completed a transfer is the higher its priority.
+                  return (double)1/((tData.FileSize - tData.Transferred) / 100 + 1); //The closer to completed a transfer is the higher its priority.
             }
         }
         /// <summary>
