@@ -659,8 +659,8 @@ namespace UploadFTP
                     return;
                 Server server = ServerList.GetServerLink(ActiveServer);
                 RemoteFileProperties wnd = new RemoteFileProperties() { Owner = this, RemoteFileName = file.Name };
-                // The request's Tag carries the silent flag, and CoreThread reads it as the folder
-                // flag too: a folder's size and date can only come from its parent's listing.
+                // A folder is asked for silently: its size and date can only come from its parent's
+                // listing.
                 server.GetFileProperties(file.FullName, file.IsFolder, wnd.ReceiveData, file.IsFolder);
                 if (wnd.ShowDialog() == true)
                     server.SetFileProperties(file.FullName, wnd.Properties);
