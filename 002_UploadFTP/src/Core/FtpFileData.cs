@@ -35,15 +35,15 @@ namespace UploadFTP.Core
             {
                 return -1;
             }
-            int num = 0;
+            int permissions = 0;
             for (int i = 0; i < 9; i++)
             {
                 if (rmodstr[i] != '-')
                 {
-                    num += (int)Math.Pow(10.0, 2 - i / 3) * (int)Math.Pow(2.0, 2 - i % 3);
+                    permissions += (int)Math.Pow(10.0, 2 - i / 3) * (int)Math.Pow(2.0, 2 - i % 3);
                 }
             }
-            return num;
+            return permissions;
         }
 
         /// <summary>

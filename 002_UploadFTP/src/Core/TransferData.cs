@@ -19,12 +19,12 @@ namespace UploadFTP.Core
         {
             get
             {
-                double num = (this.FileSize - this.Transferred) / 1024;
-                if (num <= 0.0 || this.CurrentSpeed <= 0.0)
+                double kbLeft = (this.FileSize - this.Transferred) / 1024;
+                if (kbLeft <= 0.0 || this.CurrentSpeed <= 0.0)
                 {
                     return TimeSpan.FromSeconds(0.0);
                 }
-                return TimeSpan.FromSeconds(num / this.CurrentSpeed);
+                return TimeSpan.FromSeconds(kbLeft / this.CurrentSpeed);
             }
         }
         public DateTime TimeOffset { get; set; }
