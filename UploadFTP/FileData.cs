@@ -267,13 +267,13 @@ namespace UploadFTP
         public override string ToString()
         {
             if (size < 0) { return ""; }
-            double rsize = (double)size;
+            double rsize = size;
             string units = inBytes ? "b" : "KB";
             if (rsize > 1024) { rsize /= 1024; units = inBytes ? "KB" : "MB"; }
             if (rsize > 1024) { rsize /= 1024; units = inBytes ? "MB" : "GB"; }
             if (rsize > 1024) { rsize /= 1024; units =inBytes ? "GB" : "TB"; }
 
-            string output = Math.Abs((int)rsize - rsize) < 0.01 ? ((int)rsize).ToString() : String.Format("{0, 4:f2}", (double)rsize);
+            string output = Math.Abs((int)rsize - rsize) < 0.01 ? ((int)rsize).ToString() : String.Format("{0, 4:f2}", rsize);
             return output + " " + units;
         }
 
